@@ -3,6 +3,9 @@ using System;
 using UnityEngine;
 using BoneLib;
 
+[assembly: MelonInfo(typeof(bonelab_template.Main), bonelab_template.Main.Name, bonelab_template.Main.Version, bonelab_template.Main.Author, bonelab_template.Main.DownloadLink)]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace bonelab_template
 {
     internal class Main : MelonMod
