@@ -21,38 +21,20 @@ namespace BoneLib.BoneMenu
         public void Press() => _action();
     }
 
-    public sealed class BoolElement : Element
+    // A toggle (bool) or a text field (string): the value it shows and the action that takes a new one.
+    public sealed class ValueElement<T> : Element
     {
-        private readonly Action<bool> _callback;
+        private readonly Action<T> _callback;
 
-        public BoolElement(string name, bool value, Action<bool> callback) : base(name)
+        public ValueElement(string name, T value, Action<T> callback) : base(name)
         {
             Value = value;
             _callback = callback;
         }
 
-        public bool Value { get; private set; }
+        public T Value { get; private set; }
 
-        public void Set(bool value)
-        {
-            Value = value;
-            _callback(value);
-        }
-    }
-
-    public sealed class StringElement : Element
-    {
-        private readonly Action<string> _callback;
-
-        public StringElement(string name, string value, Action<string> callback) : base(name)
-        {
-            Value = value;
-            _callback = callback;
-        }
-
-        public string Value { get; private set; }
-
-        public void Set(string value)
+        public void Set(T value)
         {
             Value = value;
             _callback(value);
@@ -71,9 +53,9 @@ namespace BoneLib.BoneMenu
 
         public FunctionElement CreateFunction(string name, Color color, Action action) => Add(new FunctionElement(name, action));
 
-        public BoolElement CreateBool(string name, Color color, bool value, Action<bool> callback) => Add(new BoolElement(name, value, callback));
+        public ValueElement<bool> CreateBool(string name, Color color, bool value, Action<bool> callback) => Add(new ValueElement<bool>(name, value, callback));
 
-        public StringElement CreateString(string name, Color color, string value, Action<string> callback) => Add(new StringElement(name, value, callback));
+        public ValueElement<string> CreateString(string name, Color color, string value, Action<string> callback) => Add(new ValueElement<string>(name, value, callback));
 
         public void RemoveAll() => Elements.Clear();
 

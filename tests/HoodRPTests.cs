@@ -107,7 +107,7 @@ public sealed class HoodRPTests : IClassFixture<ModFixture>
         Assert.Equal("$20,000", Sale("Warehouse 1").GetProperty("PriceText").GetString());
         // players.json gave the guest House 2 and the Police job.
         Assert.Equal("Guest", Sale("House 2").GetProperty("BuyerName").GetString());
-        Assert.True(Get<BoolElement>(Open("HoodRP", Players, GuestPage, "Jobs"), "Police").Value);
+        Assert.True(Get<ValueElement<bool>>(Open("HoodRP", Players, GuestPage, "Jobs"), "Police").Value);
     }
 
     [Fact]
@@ -128,9 +128,9 @@ public sealed class HoodRPTests : IClassFixture<ModFixture>
     [Fact]
     public void PlayerTogglesSaveAndSendTheProfile()
     {
-        Get<BoolElement>(Open("HoodRP", Players, GuestPage, "Jobs"), "Taxi Driver").Set(true);
-        Get<BoolElement>(Open("HoodRP", Players, GuestPage, "Licenses"), "Driving").Set(true);
-        Get<BoolElement>(Open("HoodRP", Players, GuestPage, "Properties"), "Warehouse 3").Set(true);
+        Get<ValueElement<bool>>(Open("HoodRP", Players, GuestPage, "Jobs"), "Taxi Driver").Set(true);
+        Get<ValueElement<bool>>(Open("HoodRP", Players, GuestPage, "Licenses"), "Driving").Set(true);
+        Get<ValueElement<bool>>(Open("HoodRP", Players, GuestPage, "Properties"), "Warehouse 3").Set(true);
         List<ReceivedMessage> messages = _mod.Guest.Take();
         ProfileData profile = Received<HoodRPProfileHandler, ProfileData>(messages).Last();
         Assert.Equal(ModFixture.GuestId, profile.TargetPlatformId);
@@ -141,7 +141,7 @@ public sealed class HoodRPTests : IClassFixture<ModFixture>
         Assert.Equal(ModFixture.GuestId, Sale("Warehouse 3").GetProperty("BuyerPlatformId").GetUInt64());
         Assert.Contains(Received<HoodRPPropertySaleHandler, PropertySaleData>(messages), sale => sale.Address == "Warehouse 3" && sale.IsOwned);
 
-        Get<BoolElement>(Open("HoodRP", Players, GuestPage, "Properties"), "Warehouse 3").Set(false);
+        Get<ValueElement<bool>>(Open("HoodRP", Players, GuestPage, "Properties"), "Warehouse 3").Set(false);
         Assert.False(Sale("Warehouse 3").GetProperty("IsOwned").GetBoolean());
     }
 
@@ -149,11 +149,11 @@ public sealed class HoodRPTests : IClassFixture<ModFixture>
     public void WarrantsAreCleanedAddedAndRemoved()
     {
         Page warrants = Open("HoodRP", Players, GuestPage, "Warrants");
-        Get<StringElement>(warrants, "Warrant reason").Set("<>\t ");
+        Get<ValueElement<string>>(warrants, "Warrant reason").Set("<>\t ");
         Get<FunctionElement>(warrants, "Add warrant").Press();
         Assert.Empty(_mod.Guest.Take());
 
-        Get<StringElement>(warrants, "Warrant reason").Set("<b>Armed\trobbery</b> " + new string('x', 200));
+        Get<ValueElement<string>>(warrants, "Warrant reason").Set("<b>Armed\trobbery</b> " + new string('x', 200));
         Get<FunctionElement>(warrants, "Add warrant").Press();
         string warrant = "bArmedrobbery/b " + new string('x', 104);
         Assert.Equal(new[] { warrant }, Received<HoodRPProfileHandler, ProfileData>(_mod.Guest.Take()).Last().Warrants);
@@ -166,11 +166,11 @@ public sealed class HoodRPTests : IClassFixture<ModFixture>
     public void AnnouncementReachesEveryClientAndTheOwner()
     {
         Page page = Open("HoodRP", Players, "Server Announcement");
-        Get<StringElement>(page, "Announcement text").Set(" \n<>");
+        Get<ValueElement<string>>(page, "Announcement text").Set(" \n<>");
         Get<FunctionElement>(page, "Send to server").Press();
         Assert.Empty(_mod.Guest.Take());
 
-        Get<StringElement>(page, "Announcement text").Set("Meeting\r\n at <noon> " + new string('!', 300));
+        Get<ValueElement<string>>(page, "Announcement text").Set("Meeting\r\n at <noon> " + new string('!', 300));
         Get<FunctionElement>(page, "Send to server").Press();
         string text = "Meeting at noon " + new string('!', 224);
         Assert.Equal(text, Received<HoodRPAnnouncementHandler, AnnouncementData>(_mod.Guest.Take()).Single().Text);
@@ -180,13 +180,13 @@ public sealed class HoodRPTests : IClassFixture<ModFixture>
     [Fact]
     public void PropertySalePagesSaveAndSendToEveryClient()
     {
-        Get<BoolElement>(Open("HoodRP", "Property Sales (Admin)", "Store 1"), "Owned").Set(true);
-        Get<StringElement>(Open("HoodRP", "Property Sales (Admin)", "Store 1"), "Buyer name").Set("Ann <Lee>");
+        Get<ValueElement<bool>>(Open("HoodRP", "Property Sales (Admin)", "Store 1"), "Owned").Set(true);
+        Get<ValueElement<string>>(Open("HoodRP", "Property Sales (Admin)", "Store 1"), "Buyer name").Set("Ann <Lee>");
         Assert.Equal("Ann Lee", Sale("Store 1").GetProperty("BuyerName").GetString());
         Assert.Contains(Received<HoodRPPropertySaleHandler, PropertySaleData>(_mod.Guest.Take()),
             sale => sale.Address == "Store 1" && sale.IsOwned && sale.BuyerName == "Ann Lee");
 
-        Get<BoolElement>(Open("HoodRP", "Property Sales (Admin)", "Store 1"), "Owned").Set(false);
+        Get<ValueElement<bool>>(Open("HoodRP", "Property Sales (Admin)", "Store 1"), "Owned").Set(false);
         Assert.Equal(string.Empty, Sale("Store 1").GetProperty("BuyerName").GetString());
         Assert.Contains(Received<HoodRPPropertySaleHandler, PropertySaleData>(_mod.Guest.Take()),
             sale => sale.Address == "Store 1" && !sale.IsOwned && sale.BuyerName == string.Empty);
