@@ -81,6 +81,7 @@ namespace LabFusion.Network
                 writer.Write(handler.FullName!);
                 data.Serialize(new NetSerializer(writer));
             }
+            byte[] message = stream.ToArray();
             foreach (NetworkPlayer player in Players)
             {
                 byte smallId = player.PlayerID.SmallID;
@@ -88,7 +89,7 @@ namespace LabFusion.Network
                 if (!addressed || !Directory.Exists(Inbox(smallId)))
                     continue;
                 string path = Path.Combine(Inbox(smallId), $"{DateTime.UtcNow.Ticks:D19}-{Local.SmallID:D3}-{_sequence++:D9}");
-                File.WriteAllBytes(path + ".tmp", stream.ToArray());
+                File.WriteAllBytes(path + ".tmp", message);
                 File.Move(path + ".tmp", path + ".msg");
             }
         }
