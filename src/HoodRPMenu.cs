@@ -932,8 +932,7 @@ namespace bonelab_template
 
             try
             {
-                string? directory = Path.GetDirectoryName(SavePath);
-                Directory.CreateDirectory(directory!);
+                Directory.CreateDirectory(Path.GetDirectoryName(SavePath)!);
                 string tempPath = SavePath + ".tmp";
                 File.WriteAllText(tempPath, JsonSerializer.Serialize(Records, JsonOptions));
                 File.Move(tempPath, SavePath, true);
